@@ -7,6 +7,7 @@
  * and an active scanner change on that controller is also pushed to the service. The constructor
  * starts a timer that runs UpdateScannerStatusAsync, which feeds these properties.
  */
+using De.Lantavo.Client.Common.ServiceProxies;
 using De.Lantavo.Common;
 using De.Lantavo.Common.Model;
 using De.Lantavo.Scanner;
