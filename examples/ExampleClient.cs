@@ -74,7 +74,8 @@ namespace De.Lantavo.Example
 		/// </summary>
 		public LantavoMillimeterSizePlain ConvertStreamToImage(Stream previewStream, LantavoPreviewInfoResponse previewInfo)
 		{
-			Int64 pixels = previewStream.CopyToAsync(Stream.Null).ContinueWith(t => previewStream.Length).Result;
+			previewStream.CopyTo(Stream.Null);
+			Int64 pixels = previewStream.Length;
 			LantavoMillimeterSizePlain size = new LantavoMillimeterSizePlain { Width = previewInfo.PixelWidth / previewInfo.Resolution * 25.4, Height = previewInfo.PixelHeight / previewInfo.Resolution * 25.4 };
 			Console.WriteLine("Preview: {0} x {1} px, {2} bytes read, {3:0.#} dpi = {4:0.#} x {5:0.#} mm", previewInfo.PixelWidth, previewInfo.PixelHeight, pixels, previewInfo.Resolution, size.Width, size.Height);
 			return size;
