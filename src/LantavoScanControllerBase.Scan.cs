@@ -26,7 +26,7 @@ namespace De.Lantavo.Client.Common.Controllers
 		private Boolean _disposed;
 		/// <summary>
 		/// Initial and maximum count of 1, so only one StartScanAsync call works with ScanService
-		/// at a time; a second caller blocks in Wait until the first releases in finally.
+		/// at a time; a second caller waits in WaitAsync until the first releases in finally.
 		/// </summary>
 		private readonly LantavoSemaphore _scanServiceSemaphore = new LantavoSemaphore(1, 1);
 
@@ -43,9 +43,10 @@ namespace De.Lantavo.Client.Common.Controllers
 
 			LantavoScanResult result = null;
 
-			// Blocks the calling thread instead of awaiting. Only the release in finally lets the
-			// next scan proceed, so every step after this one has to stay inside the try.
-			this._scanServiceSemaphore.Semaphore.Wait();
+			// Awaited, so the calling thread stays free for the running scan. Only the release in
+			// finally lets the next scan proceed, so every step after this one has to stay inside
+			// the try.
+			await this._scanServiceSemaphore.Semaphore.WaitAsync().ConfigureAwait(true);
 
 			try
 			{
@@ -365,8 +366,9 @@ namespace De.Lantavo.Client.Common.Controllers
 
 		/// <summary>
 		/// Polls every 100 ms until a result is obtained. A result is fetched only on a switch into
-		/// Idle or Exception, so a first poll that already reads Idle waits for a later change. A
-		/// null result keeps the loop polling until the next switch.
+		/// Idle or Exception; polling starts from Stripe, where the preview transfer ended, so a
+		/// first poll that already reads Idle fetches it. A null result keeps the loop polling
+		/// until the next switch.
 		/// </summary>
 		private LantavoScanResult RetrieveScanResult()
 		{
@@ -375,7 +377,7 @@ namespace De.Lantavo.Client.Common.Controllers
 
 			try
 			{
-				LantavoScanState scanStatePrev = LantavoScanState.Idle;
+				LantavoScanState scanStatePrev = LantavoScanState.Stripe;
 				Boolean terminate = true;
 				// This event is never signalled, so WaitOne(100) works as a 100 ms pause between
 				// polls.

@@ -154,12 +154,42 @@ namespace De.Lantavo.Client.Common.Tests
 			Assert.Equal("SN-0001", this._scannerController.SerialNumber);
 		}
 
-		[Fact]
-		public async Task StartScanAsync_Successful_CountsPreviewSizeAndClosesScan()
+		/// <summary>
+		/// Reports the first stripe and lets the scan end before the next poll.
+		/// </summary>
+		private Object StripeThenIdle()
 		{
-			ExampleScanController controller = this.Start();
+			LantavoScanState state = this._standIn.RetrieveState();
+			while (this._standIn.RetrieveState() != LantavoScanState.Idle) { }
+			return state;
+		}
 
-			LantavoScanResult result = await controller.StartScanAsync(Setting(1000), false, LantavoDocumentFormatType.Iso, LantavoScanSpeed.Normal, 1);
+		/// <summary>
+		/// Runs its posts on the one thread that pumps it, as a UI thread does, until the work ends.
+		/// </summary>
+		private sealed class UiThreadContext : SynchronizationContext
+		{
+			private readonly BlockingCollection<(SendOrPostCallback Callback, Object State)> _posts = new BlockingCollection<(SendOrPostCallback Callback, Object State)>();
+
+			public override void Post(SendOrPostCallback d, Object state) => this._posts.Add((d, state));
+
+			public void Run(Func<Task> work)
+			{
+				SetSynchronizationContext(this);
+				work().ContinueWith(_ => this._posts.CompleteAdding(), TaskScheduler.Default);
+				foreach ((SendOrPostCallback callback, Object state) in this._posts.GetConsumingEnumerable())
+					callback(state);
+			}
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public async Task StartScanAsync_Successful_CountsPreviewSizeAndClosesScan(Boolean endsBeforeResultPoll)
+		{
+			ExampleScanController controller = endsBeforeResultPoll ? this.Start(true, ("RetrieveState", this.StripeThenIdle)) : this.Start();
+
+			LantavoScanResult result = await controller.StartScanAsync(Setting(1000), false, LantavoDocumentFormatType.Iso, LantavoScanSpeed.Normal, 1).WaitAsync(TimeSpan.FromSeconds(10));
 
 			Assert.True(result.ScanSuccessful);
 			Assert.Equal(1500, this._scannerController.ScanCounter.RunLength, 3);
@@ -167,6 +197,20 @@ namespace De.Lantavo.Client.Common.Tests
 			Assert.Equal((1, 0, 1), (this._scannerController.ScanCounter.ColorCount, this._scannerController.ScanCounter.MonoCount, this._scannerController.ScanCounter.Count));
 			Assert.Contains("CloseScan", this._standIn.Calls);
 			Assert.False(controller.ScanInProgress);
+		}
+
+		[Fact]
+		public void StartScanAsync_SecondScanOnUiThread_RunsAfterFirst()
+		{
+			ExampleScanController controller = this.Start();
+			LantavoScanResult[] results = null;
+			Thread uiThread = new Thread(() => new UiThreadContext().Run(async () => results = await Task.WhenAll(controller.StartScanAsync(Setting(1000), false, LantavoDocumentFormatType.Iso, LantavoScanSpeed.Normal, 1), controller.StartScanAsync(Setting(1000), false, LantavoDocumentFormatType.Iso, LantavoScanSpeed.Normal, 1)))) { IsBackground = true };
+
+			uiThread.Start();
+
+			Assert.True(uiThread.Join(10000));
+			Assert.All(results, result => Assert.True(result.ScanSuccessful));
+			Assert.Equal(2, this._scannerController.ScanCounter.Count);
 		}
 
 		[Fact]
