@@ -301,9 +301,9 @@ namespace De.Lantavo.Client.Common.Controllers
 		{
 			LantavoScanState scanStatePrev = LantavoScanState.Idle;
 			// The loop runs while this is true; it is cleared once stripe data has been handled.
-			Boolean terminate = true;
+			Boolean continuePolling = true;
 
-			while (terminate)
+			while (continuePolling)
 			{
 				LantavoScanState scanState = this.ExecuteServiceProxyCall(this.ScanService.RetrieveState);
 
@@ -337,7 +337,7 @@ namespace De.Lantavo.Client.Common.Controllers
 								}
 							}
 
-							terminate = false;
+							continuePolling = false;
 						}
 
 						break;
@@ -359,7 +359,7 @@ namespace De.Lantavo.Client.Common.Controllers
 			return await Task.Run(this.RetrieveScanResult).ConfigureAwait(true);
 		}
 
-		private async Task<LantavoScannerInformation> RetrieveScanInformationAsync()
+		private async Task<LantavoScannerInformation> RetrieveScannerInformationAsync()
 		{
 			return await Task.Run(this.RetrieveScannerInformation).ConfigureAwait(true);
 		}
@@ -372,18 +372,18 @@ namespace De.Lantavo.Client.Common.Controllers
 		/// </summary>
 		private LantavoScanResult RetrieveScanResult()
 		{
-			ManualResetEvent terminateEvent = null;
+			ManualResetEvent pauseEvent = null;
 			LantavoScanResult result = null;
 
 			try
 			{
 				LantavoScanState scanStatePrev = LantavoScanState.Stripe;
-				Boolean terminate = true;
+				Boolean continuePolling = true;
 				// This event is never signalled, so WaitOne(100) works as a 100 ms pause between
 				// polls.
-				terminateEvent = new ManualResetEvent(false);
+				pauseEvent = new ManualResetEvent(false);
 
-				while (terminate)
+				while (continuePolling)
 				{
 					LantavoScanState scanState = this.ExecuteServiceProxyCall(this.ScanService.RetrieveState);
 
@@ -398,7 +398,7 @@ namespace De.Lantavo.Client.Common.Controllers
 
 								if (result != null)
 								{
-									terminate = false;
+									continuePolling = false;
 								}
 							}
 
@@ -408,12 +408,12 @@ namespace De.Lantavo.Client.Common.Controllers
 
 					scanStatePrev = scanState;
 
-					terminateEvent.WaitOne(100);
+					pauseEvent.WaitOne(100);
 				}
 			}
 			finally
 			{
-				terminateEvent?.Dispose();
+				pauseEvent?.Dispose();
 			}
 
 			return result;
