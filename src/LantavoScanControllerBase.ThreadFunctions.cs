@@ -12,7 +12,6 @@ using De.Lantavo.Scanner;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Management;
 
 namespace De.Lantavo.Client.Common.Controllers
 {
